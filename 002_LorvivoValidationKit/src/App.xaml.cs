@@ -1,0 +1,10 @@
+using System.Windows;
+
+namespace Lorvivo.Validation.Kit {
+    
+    /// <summary>
+    /// App
+    /// </summary>
+    public partial class App : Application {
+    }
+}
