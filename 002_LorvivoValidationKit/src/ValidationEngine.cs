@@ -104,7 +104,7 @@ namespace Lorvivo.Validation.Kit
                         // resulting exception is reported as an error issue.
                         SetKeyFields(((SummaryResult)sessionResults.SummaryResult).KeyFieldsFound);
                     }
-                    catch (Exception exception)
+                    catch (Exception exception) when (!(exception is OperationCanceledException))
                     {
                         ReportError("Exception", exception.Message, sessionResults);
                     }

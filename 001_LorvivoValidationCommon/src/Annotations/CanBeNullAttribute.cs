@@ -1,0 +1,12 @@
+using System;
+
+namespace Lorvivo.Validation.Common.Annotations
+{
+    /// <summary>
+    /// Marks a value that may be null.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.All)]
+    public sealed class CanBeNullAttribute : Attribute
+    {
+    }
+}
