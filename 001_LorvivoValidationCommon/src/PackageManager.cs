@@ -32,7 +32,9 @@ namespace Lorvivo.Validation.Common
             var pathResolver = new DefaultPackagePathResolver(_localRepoPath);
             try
             {
-                var sourceRepository = PackageRepositoryFactory.Default.CreateRepository(source);
+                // A folder feed may be given relative to the working folder.
+                var sourceRepository = PackageRepositoryFactory.Default.CreateRepository(
+                    Uri.IsWellFormedUriString(source, UriKind.Absolute) ? source : System.IO.Path.GetFullPath(source));
                 var package = Newest(sourceRepository, collectionId, allowPrereleaseVersions);
                 if (package == null)
                 {

@@ -13,6 +13,11 @@ namespace Lorvivo.Validation.Tests
             return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", name);
         }
 
+        /// <summary>
+        /// The folder feed that the SampleRules stand-in packs into.
+        /// </summary>
+        public static string Feed => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/rules-repository"));
+
         public static string NewFolder()
         {
             var folder = Path.Combine(Path.GetTempPath(), "lorvivo-tests", Guid.NewGuid().ToString());
