@@ -46,7 +46,8 @@ namespace Lorvivo.Validation.Common
                 }
             }
 
-            var packedSchemas = Directory.GetFiles(Path.Combine(folder, "content"), "*.schemaSet").FirstOrDefault();
+            var contentFolder = Path.Combine(folder, "content");
+            var packedSchemas = Directory.Exists(contentFolder) ? Directory.GetFiles(contentFolder, "*.schemaSet").FirstOrDefault() : null;
             if (packedSchemas == null) return;
 
             _schemaFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());

@@ -86,5 +86,18 @@ namespace Lorvivo.Validation.Tests
             DetailedResults.LoadValidationIssueFromFile(null, null, issues, Path.Combine(folder, "detailedResults.xml"));
             Assert.Equal("Line 1, Position 1", issues.Single().Location.ToString());
         }
+
+        [Fact]
+        public void ExecuteOnMalformedDataReportsWhereTheXmlBreaks()
+        {
+            using (var session = new SessionResults(TestFiles.NewFolder()))
+            using (var stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes("<Provider>\n<Header><RECID>2526</Header>")))
+            {
+                Assert.False(new Engine(null, session).Execute(stream));
+                var issue = ((SummaryResult)session.SummaryResult).Issues.First();
+                Assert.Equal("Unable to find the RECID. This is not a well formed XML file", issue.Id);
+                Assert.Contains("RECID", issue.Description);
+            }
+        }
     }
 }
