@@ -21,7 +21,7 @@ namespace Lorvivo.Validation.Kit
 
         /// <summary>
         /// An include filter replaces every existing filter, while exclude filters accumulate; each
-        /// call re-filters from the full list captured on the first call.
+        /// call re-filters from the full list captured on the first call since the last Clear.
         /// </summary>
         public void AddFilter(string value)
         {
@@ -90,6 +90,8 @@ namespace Lorvivo.Validation.Kit
         public void Clear()
         {
             SummaryIssues.Clear();
+            Filters.Clear();
+            _originalSummaryIssues = null;
         }
 
         /// <summary>

@@ -45,5 +45,25 @@ namespace Lorvivo.Validation.Tests
             Assert.Equal(new[] { "R.2526.Header.UKPRN.01" }, collection.SummaryIssues.Select(i => i.Id));
             Assert.Equal("Showing: Header", collection.FilterLabel);
         }
+
+        [Fact]
+        public void AfterClearFiltersAndResetActOnTheNewRowsOnly()
+        {
+            var collection = Collection();
+            collection.AddFilterWithEntity("R.2526.Student.SID.01", SummaryCollection.ExcludeFilterType);
+
+            collection.Clear();
+            Assert.False(collection.IsFiltered);
+            foreach (var id in new[] { "R.2627.Course.Code.01", "R.2627.Learner.Sex.01" })
+            {
+                collection.SummaryIssues.Add(new SummaryIssueDto { Id = id });
+            }
+
+            collection.AddFilterWithEntity("R.2627.Course.Code.01", SummaryCollection.IncludeFilterType);
+            Assert.Equal(new[] { "R.2627.Course.Code.01" }, collection.SummaryIssues.Select(i => i.Id));
+
+            collection.ResetFilter();
+            Assert.Equal(new[] { "R.2627.Course.Code.01", "R.2627.Learner.Sex.01" }, collection.SummaryIssues.Select(i => i.Id));
+        }
     }
 }
