@@ -16,6 +16,7 @@ namespace SampleRules
         public const string EntryDateRule = "R.2526.Student.ENTRYDTE.01";
         public const string DomicileRule = "R.2526.Student.DOMICILE.01";
         public const string UkprnRule = "R.2526.Header.UKPRN.01";
+        public const string ManualAddress = "https://rules.example/DataValidation/Manual/";
         private readonly CancellationToken? _token;
 
         public SampleChecker(CancellationToken? token)
@@ -64,7 +65,7 @@ namespace SampleRules
         {
             var location = new ErrorLocation(entity);
             location.CreateLocation(field.LineNumber, field.LinePosition, null);
-            package.WriteEvent(package, new RuleDetailEvent { Id = rule, Description = description, Severity = severity, Location = location });
+            package.WriteEvent(package, new RuleDetailEvent { Id = rule, Description = description, Severity = severity, Location = location, ManualLink = ManualAddress + rule });
             return false;
         }
     }

@@ -65,6 +65,7 @@ namespace Lorvivo.Validation.Tests
 
             Assert.Equal(new[] { "Schema error|1|0|1", EntryDateRule + "|1|0|1", DomicileRule + "|1|1|0" }, Rows(summary));
             Assert.Contains("BIRTHDTE", summary.Issues[0].Description);
+            Assert.Equal("https://rules.example/DataValidation/Manual/" + EntryDateRule, summary.Issues[1].ManualLink);
             Assert.Equal("Student.SID", summary.KeyFieldsFound);
             Assert.Equal("Lorvivo Sample College", _providerName);
             Assert.Equal("<RulePackageDetails uri=\"" + TestFiles.Feed + "\" repositoryAvailable=\"true\" name=\"C2526 1.0.0\" />", Diagnostic("RulesRepository"));
@@ -79,6 +80,7 @@ namespace Lorvivo.Validation.Tests
             var details = new List<ValidationIssueDto>();
             DetailedResults.LoadValidationIssueFromFile(EntryDateRule, null, details, Path.Combine(_folder, "detailedResults.xml"));
             Assert.StartsWith("Student.SID S002, ", details.Single().Location.ToString());
+            Assert.Equal("https://rules.example/DataValidation/Manual/" + EntryDateRule, details.Single().ManualLink);
         }
 
         [Fact]
