@@ -188,9 +188,14 @@ namespace Lorvivo.Validation.Common
                 return;
             }
 
-            // Moves onto the element's text before reading it.
-            reader.Read();
-            var content = reader.ReadContentAsString();
+            // An empty element, as written for a null value, has no text to move onto.
+            var content = string.Empty;
+            if (!reader.IsEmptyElement)
+            {
+                // Moves onto the element's text before reading it.
+                reader.Read();
+                content = reader.ReadContentAsString();
+            }
             var enhancedListener = listener as IEnhancedListener;
             if (enhancedListener != null)
             {

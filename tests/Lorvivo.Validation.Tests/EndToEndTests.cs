@@ -84,6 +84,21 @@ namespace Lorvivo.Validation.Tests
         }
 
         [Fact]
+        public void TheRunOfAStreamWithoutAFileNameReloadsItsDetails()
+        {
+            using (var session = new SessionResults(_folder))
+            using (var stream = new MemoryStream(File.ReadAllBytes(TestFiles.Data("sample.xml"))))
+            {
+                new Engine(Manager(), session).Execute(stream);
+            }
+
+            var reloaded = new SummaryResult();
+            DetailedResults.LoadFromFile(reloaded, Path.Combine(_folder, "detailedResults.xml"));
+            Assert.Equal("", reloaded.Filename);
+            Assert.Equal("C2526", reloaded.CollectionId);
+        }
+
+        [Fact]
         public void AGivenUkprnThatDiffersFromTheFileIsValidated()
         {
             var summary = Execute("10000002");
