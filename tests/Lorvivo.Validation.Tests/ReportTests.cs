@@ -43,6 +43,17 @@ namespace Lorvivo.Validation.Tests
         }
 
         [Fact]
+        public void ExcelPivotWithoutKeyFieldsGroupsByTheFirstLocationColumn()
+        {
+            var stream = new MemoryStream();
+            new ExcelReportWriter(null, new ObservableCollection<ValidationIssueDto>(), new List<string>()).Save(stream, TestFiles.DetailedResultsFile());
+
+            var workbook = new XLWorkbook(new MemoryStream(stream.ToArray()));
+            Assert.Equal("Student.SID", workbook.Worksheet("Detail results for pivot").Cell(1, 4).GetString());
+            Assert.True(workbook.Worksheets.Contains("Detail results (pivot)"));
+        }
+
+        [Fact]
         public void CsvReportQuotesFieldsThatNeedIt()
         {
             var lines = Save(new CsvSeparatedReportWriter(new ObservableCollection<ValidationIssueDto>(), new List<string> { "Student.SID" }), TestFiles.DetailedResultsFile());

@@ -31,31 +31,32 @@ namespace Lorvivo.Validation.Common.Reports
         /// <param name="stream"></param>
         public override void Save(Stream stream, string resultFileName = null)
         {
-            var wb = new XLWorkbook();
-
-            if (_summaryIssues != null)
+            using (var wb = new XLWorkbook())
             {
-                WriteSummarySheet(wb);
-            }
+                if (_summaryIssues != null)
+                {
+                    WriteSummarySheet(wb);
+                }
 
-            // Whatever the caller passed as detailed issues is thrown away and reloaded from the
-            // results file; "detailedResults.xml" is used when no name is given.
-            _detailedIssues.Clear();
-            if (string.IsNullOrWhiteSpace(resultFileName))
-            {
-                DetailedResults.LoadValidationIssueFromFile(null, null, _detailedIssues, "detailedResults.xml");
-            }
-            else
-            {
-                DetailedResults.LoadValidationIssueFromFile(null, null, _detailedIssues, resultFileName);
-            }
-            WriteWideDetailSheet(wb);
+                // Whatever the caller passed as detailed issues is thrown away and reloaded from the
+                // results file; "detailedResults.xml" is used when no name is given.
+                _detailedIssues.Clear();
+                if (string.IsNullOrWhiteSpace(resultFileName))
+                {
+                    DetailedResults.LoadValidationIssueFromFile(null, null, _detailedIssues, "detailedResults.xml");
+                }
+                else
+                {
+                    DetailedResults.LoadValidationIssueFromFile(null, null, _detailedIssues, resultFileName);
+                }
+                WriteWideDetailSheet(wb);
 
-            // This must come after the detail sheet. It reuses the shared _headers and column
-            // widths, and clears them again.
-            WritePivotSheet(wb);
+                // This must come after the detail sheet. It reuses the shared _headers and column
+                // widths, and clears them again.
+                WritePivotSheet(wb);
 
-            wb.SaveAs(stream);
+                wb.SaveAs(stream);
+            }
         }
 
         private void WriteSummarySheet(XLWorkbook workbook)
@@ -286,10 +287,10 @@ namespace Lorvivo.Validation.Common.Reports
             }
 
             worksheet.Hide(); // hide as for pivot tables
-            // The range covers only the header, the three fixed columns and the key columns.
-            // Location columns beyond these are not included, and null issues still take rows
-            // inside it.
-            return worksheet.Range(1, 1, _detailedIssues.Count + 1 - skippedLines, KeyFields.Count + 3); // need to take into account filters using skipped rows
+            // The range covers only the header, the three fixed columns and the key columns, or
+            // with no key fields the first location column, which the pivot then groups by.
+            // Other location columns are not included, and null issues still take rows inside it.
+            return worksheet.Range(1, 1, _detailedIssues.Count + 1 - skippedLines, Math.Max(KeyFields.Count, 1) + 3); // need to take into account filters using skipped rows
         }
 
         private void WritePivotDataHeader(IXLWorksheet worksheet)
