@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Xml;
 using System.Xml.Linq;
 using System.Xml.Schema;
 using Lorvivo.Validation.Common;
@@ -60,6 +61,24 @@ namespace Lorvivo.Validation.Tests
             Assert.True(sid.IsKey);
             Assert.Equal("/Provider/Student/SID", sid.FullPath);
             Assert.False(tree.RootNode.Find("DOMICILE").IsKey);
+        }
+
+        [Fact]
+        public void ChoicesAndWildcardsInASequenceAreSkippedWhenBuildingTheTree()
+        {
+            var schemaSet = new XmlSchemaSet();
+            schemaSet.Add(null, XmlReader.Create(new StringReader(
+                "<xs:schema xmlns:xs=\"http://www.w3.org/2001/XMLSchema\">" +
+                "<xs:element name=\"Provider\"><xs:complexType><xs:sequence><xs:element ref=\"Student\" />" +
+                "<xs:choice><xs:element name=\"A\" /><xs:element name=\"B\" /></xs:choice><xs:any processContents=\"skip\" /></xs:sequence></xs:complexType></xs:element>" +
+                "<xs:element name=\"Student\"><xs:complexType><xs:sequence><xs:element name=\"SID\" />" +
+                "<xs:sequence><xs:element name=\"C\" /></xs:sequence></xs:sequence></xs:complexType></xs:element></xs:schema>")));
+            schemaSet.Compile();
+
+            var tree = new TreeBuilder(new Parser(schemaSet));
+
+            Assert.Equal("Provider", tree.RootNode.Name);
+            Assert.Equal("/Provider/Student/SID", tree.RootNode.Find("SID").FullPath);
         }
     }
 }

@@ -40,7 +40,7 @@ namespace Lorvivo.Validation.Common.SchemaParser
 
                 foreach (var name in sequence
                                         .Items
-                                        .Cast<XmlSchemaElement>()
+                                        .OfType<XmlSchemaElement>()
                                         .Select(c => c.QualifiedName.Name)
                                         .Where(topElements.Contains))
                 {
@@ -78,7 +78,7 @@ namespace Lorvivo.Validation.Common.SchemaParser
 
                     foreach (var child in sequence
                         .Items
-                        .Cast<XmlSchemaElement>()
+                        .OfType<XmlSchemaElement>()
                     )
                     {
                         var schemaElementRelationship = new SchemaElementRelationship(child.QualifiedName.Name, parent);
