@@ -74,16 +74,23 @@ namespace Lorvivo.Validation.Common
 
             SetProviderName?.Invoke(packageToExecute.ProviderName);
                 
-            var result = packageToExecute.ExecuteRules(dataStream);
-
-            // Lookup key fields take priority. The schema key fields are used when the package has
-            // no keyfields mapset.
-            ReportKeyFields(new KeyFieldsFromLookup(packageToExecute),packageToExecute);
-
-            // Only a package this method looked up itself is disposed here.
-            if (package == null)
+            bool result;
+            try
             {
-                packageToExecute.Dispose();
+                result = packageToExecute.ExecuteRules(dataStream);
+
+                // Lookup key fields take priority. The schema key fields are used when the package has
+                // no keyfields mapset.
+                ReportKeyFields(new KeyFieldsFromLookup(packageToExecute),packageToExecute);
+            }
+            finally
+            {
+                // Only a package this method looked up itself is disposed here, also when the rules
+                // throw.
+                if (package == null)
+                {
+                    packageToExecute.Dispose();
+                }
             }
 
             return result;
@@ -129,7 +136,7 @@ namespace Lorvivo.Validation.Common
 
         /// <summary>
         /// Unlike Execute, this needs no UKPRN and passes no diagnostic listener to the package
-        /// lookup. The package is not disposed.
+        /// lookup. The package is disposed once the rule has run.
         /// </summary>
         public virtual bool ExecuteSingleRule(Stream dataStream, string id)
         {
@@ -139,13 +146,15 @@ namespace Lorvivo.Validation.Common
 
             if (string.IsNullOrWhiteSpace(targetCollection)) return false;
 
-            var packageToExecute = _packageManager.PackageForCollection(targetCollection, null, false);
-            packageToExecute.Subscribe(_sessionResults.Listeners);
-            packageToExecute.Country = Country;
-            var result = packageToExecute.ExecuteSingleRule(dataStream, id);
+            using (var packageToExecute = _packageManager.PackageForCollection(targetCollection, null, false))
+            {
+                packageToExecute.Subscribe(_sessionResults.Listeners);
+                packageToExecute.Country = Country;
+                var result = packageToExecute.ExecuteSingleRule(dataStream, id);
 
 
-            return result;
+                return result;
+            }
         }
 
         private void ReportDiagnostics(Stream dataStream)
