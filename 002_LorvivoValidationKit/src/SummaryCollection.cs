@@ -120,11 +120,13 @@ namespace Lorvivo.Validation.Kit
 
         /// <summary>
         /// Restores the snapshot without clearing it, so later filters still work from the same
-        /// full list.
+        /// full list. Before any filter there is no snapshot, and the rows are already the full
+        /// list.
         /// </summary>
         public void ResetFilter()
         {
             Filters.Clear();
+            if (_originalSummaryIssues == null) return;
             SetIssues(_originalSummaryIssues);
         }
 

@@ -21,6 +21,8 @@ namespace Lorvivo.Validation.Tests
         public void IncludeAndExcludeFiltersCombineAndReset()
         {
             var collection = Collection();
+            collection.ResetFilter();
+            Assert.Equal(3, collection.Count);
 
             collection.AddFilterWithEntity("R.2526.Student.SID.01", SummaryCollection.IncludeFilterType);
             collection.AddFilterWithId("R.2526.Student.SID.01", SummaryCollection.ExcludeFilterType);
