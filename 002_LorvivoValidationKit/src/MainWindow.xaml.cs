@@ -30,6 +30,7 @@ namespace Lorvivo.Validation.Kit
         private readonly Settings _settings;
         private readonly string _helpUri;
         private string _keyFields;
+        private Task _detailLoadTask;
 
         private static readonly DependencyProperty ApplicationTitleProperty =
             DependencyProperty.Register("ApplicationTitle", typeof(string), typeof(MainWindow), new UIPropertyMetadata(null));
@@ -309,6 +310,7 @@ namespace Lorvivo.Validation.Kit
 
             Datafile.Text = openFileDialog.FileName;
             Validate.IsEnabled = true;
+            Validate.Visibility = Visibility.Visible;
         }
 
         private void ValidateFile(object sender, RoutedEventArgs e)
@@ -318,7 +320,8 @@ namespace Lorvivo.Validation.Kit
 
         private void ValidateFile(string filename, bool interactive)
         {
-            // An empty path hides the Validate button and starts no run.
+            // An empty path hides the Validate button, until a file is opened or dropped, and
+            // starts no run.
             if (string.IsNullOrWhiteSpace(filename))
             {
                 Validate.Visibility = Visibility.Hidden;
@@ -513,6 +516,7 @@ namespace Lorvivo.Validation.Kit
             var fileNames = dataObject.GetFileDropList();
             // Only the first of several dropped files is used.
             Datafile.Text = fileNames[0];
+            Validate.Visibility = Visibility.Visible;
         }
 
         private void Datafile_OnPreviewDragEnter(object sender, DragEventArgs e)
@@ -568,6 +572,9 @@ namespace Lorvivo.Validation.Kit
                 if (!(SummaryResultGrid.CurrentItem is SummaryIssueDto item)) return;
  
                 DetailResultGrid.Visibility = Visibility.Visible;
+                // An earlier rule's load must finish first, or its issues would follow the clear.
+                // WaitAny does not rethrow a failed load's exception.
+                if (_detailLoadTask != null) Task.WaitAny(_detailLoadTask);
                 DetailedIssues.Clear();
                 DetailResultGrid.UpdateLayout();
 
@@ -575,11 +582,11 @@ namespace Lorvivo.Validation.Kit
 
                 // Details load on a pool thread and are added under the lock registered in the
                 // constructor.
-                var task = new Task(() => DetailedResults.LoadValidationIssueFromFile(
+                _detailLoadTask = new Task(() => DetailedResults.LoadValidationIssueFromFile(
                                              item.Id, 
                                              item.Description,
                                              DetailedIssues, "detailedResults.xml"));
-                task.Start();
+                _detailLoadTask.Start();
 
                 if (DetailResultGrid.SelectedCells.Any())
                 {

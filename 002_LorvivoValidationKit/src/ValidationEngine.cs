@@ -182,10 +182,13 @@ namespace Lorvivo.Validation.Kit
         {
             get
             {
-                var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Processor");
-                var nameProperty = searcher.Get().Cast<ManagementObject>().FirstOrDefault(o => o["name"] != null);
+                using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Processor"))
+                using (var processors = searcher.Get())
+                {
+                    var nameProperty = processors.Cast<ManagementObject>().FirstOrDefault(o => o["name"] != null);
 
-                return nameProperty == null ? "" : nameProperty["name"].ToString();
+                    return nameProperty == null ? "" : nameProperty["name"].ToString();
+                }
             }
         }
 
