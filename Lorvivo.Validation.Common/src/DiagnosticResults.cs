@@ -140,9 +140,9 @@ namespace Lorvivo.Validation.Common
                         }
                         if (eventName == "Duration")
                         {
-                            var fileElement = element.Descendants("Duration").FirstOrDefault();
-                            if (fileElement != null)
-                                duration = fileElement.Value;
+                            var durationElement = element.Descendants("Duration").FirstOrDefault();
+                            if (durationElement != null)
+                                duration = durationElement.Value;
                         }
                     }
 

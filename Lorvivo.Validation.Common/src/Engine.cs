@@ -210,12 +210,12 @@ namespace Lorvivo.Validation.Common
                 // Rewinds the stream so each lookup scans from the beginning, whatever earlier
                 // reads left behind.
                 dataStream.Position = 0;
-                XmlReader collectionIdReader = XmlReader.Create(dataStream);
-                while (collectionIdReader.Read())
+                XmlReader reader = XmlReader.Create(dataStream);
+                while (reader.Read())
                 {
-                    if (!collectionIdReader.IsStartElement(elementName)) continue;
-                    collectionIdReader.MoveToContent();
-                    string elementValue = collectionIdReader.ReadElementString();
+                    if (!reader.IsStartElement(elementName)) continue;
+                    reader.MoveToContent();
+                    string elementValue = reader.ReadElementString();
                     if (string.IsNullOrWhiteSpace(elementValue))
                     {
                         ReportMandatoryValueNullOrWhiteSpace(elementName);

@@ -74,10 +74,10 @@ namespace Lorvivo.Validation.Common
             return a == null ? "" : a.Value;
         }
 
-        public static string ElementValue(this XElement element, string attributeName)
+        public static string ElementValue(this XElement element, string elementName)
         {
             // Unlike AttributeValue, a null element here throws.
-            var a = element.Element(attributeName);
+            var a = element.Element(elementName);
             return a == null ? "" : a.Value;
         }
     }

@@ -102,8 +102,8 @@ namespace Lorvivo.Validation.Common.Reports
             {
                 _columnWidths.Add(worksheet.Column(_columnWidths.Count + 1).Width);
             }
-            var width0 = _columnWidths[cellColumn - 1];
-            if (width0 < width)
+            var currentWidth = _columnWidths[cellColumn - 1];
+            if (currentWidth < width)
             {
                 worksheet.Column(cellColumn).Width = width;
                 _columnWidths[cellColumn - 1] = width;

@@ -52,8 +52,8 @@ namespace Lorvivo.Validation.Common.Reports
             // No namespace - match with end only
             var fieldAndSeparator = "." + rawKey.Substring(rawKey.IndexOf(".", StringComparison.Ordinal) + 1);
 
-            var matchingKeyFields = KeyFields.FirstOrDefault(k => k.EndsWith(fieldAndSeparator));
-            return string.IsNullOrWhiteSpace(matchingKeyFields) ? null : matchingKeyFields;
+            var matchingKeyField = KeyFields.FirstOrDefault(k => k.EndsWith(fieldAndSeparator));
+            return string.IsNullOrWhiteSpace(matchingKeyField) ? null : matchingKeyField;
         }
 
         protected static List<KeyValuePair<string, string>> XmlDeserializeLocationValues(IEnumerable<XElement> data)

@@ -49,8 +49,8 @@ namespace Lorvivo.Validation.Common.SchemaParser
                 var schemasDirectoryInfo = new DirectoryInfo(path);
                 // Every file in the folder is read as a schema, so a file that is not one makes
                 // XmlSchema.Read fail and stops the pack. Subfolders are not included.
-                var names = schemasDirectoryInfo.EnumerateFiles().ToList();
-                foreach (var fileInfo in names)
+                var files = schemasDirectoryInfo.EnumerateFiles().ToList();
+                foreach (var fileInfo in files)
                 {
                     // Open a file for reading and read the schema in it
                     using (var schemaFile = new FileStream(fileInfo.FullName, FileMode.Open, FileAccess.Read))
