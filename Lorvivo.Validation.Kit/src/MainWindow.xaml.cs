@@ -190,10 +190,10 @@ namespace Lorvivo.Validation.Kit
             }
             else
             {
-                DiagnosticResults.LoadFromFile(out var diagFilename, out var processingDuration, out var collectionName, out var recId);
+                DiagnosticResults.LoadFromFile(out var diagFilename, out var processingDuration, out var collectionId, out var recId);
                 Datafile.Text = diagFilename;
                 progressListener.StopWatchDisplay = processingDuration;
-                progressListener.SetCollection(recId, collectionName);
+                progressListener.SetCollection(recId, collectionId);
             }
 
             // No pulse on reload; the final colours are set at once.
@@ -251,18 +251,18 @@ namespace Lorvivo.Validation.Kit
                     ? _keyFields.Split(',').Select(f => f.Trim()).ToList()
                     : new List<string>();
 
-                var factory = ReportWriterFactory.Create(filterIndex, DetailedIssues, keyFields, SummaryIssueCollection.SummaryIssues);
+                var reportWriter = ReportWriterFactory.Create(filterIndex, DetailedIssues, keyFields, SummaryIssueCollection.SummaryIssues);
 
                 // When a filter is active, only the rule ids still listed are written. Distinct
                 // drops ids that appear on more than one row.
                 if (SummaryIssueCollection.IsFiltered)
                 {
-                    factory.FilterIdList = SummaryIssueCollection.SummaryIssues.Select(i => i.Id).Distinct().ToList();
+                    reportWriter.FilterIdList = SummaryIssueCollection.SummaryIssues.Select(i => i.Id).Distinct().ToList();
                 }
                 
                 using (var stream = new FileStream(filename, FileMode.Create))
                 {
-                    factory.Save(stream);
+                    reportWriter.Save(stream);
                 }
 
                 const string messageBoxText = "Do you want to open this file";

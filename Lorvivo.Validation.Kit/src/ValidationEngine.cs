@@ -134,16 +134,16 @@ namespace Lorvivo.Validation.Kit
                 eventArgs.Action.Add(new XElement("Is64BitOperatingSystem", Environment.Is64BitOperatingSystem));
                 eventArgs.Action.Add(new XElement("Is64BitProcess", Environment.Is64BitProcess));
 
-                var directoryInfo = new FileInfo(path);
-                if (directoryInfo.Directory != null)
+                var fileInfo = new FileInfo(path);
+                if (fileInfo.Directory != null)
                 {
-                    var driveUri = new Uri(directoryInfo.Directory.Root.FullName);
+                    var driveUri = new Uri(fileInfo.Directory.Root.FullName);
 
                     // DriveInfo accepts only drive letters, so UNC roots are recorded as network
                     // drives without free space.
                     if (!driveUri.IsUnc)
                     {
-                        var driveInfo = new DriveInfo(directoryInfo.Directory.Root.FullName);
+                        var driveInfo = new DriveInfo(fileInfo.Directory.Root.FullName);
                         // Integer division truncates to whole megabytes before formatting, so
                         // 1,610,612,736 bytes give "1536.00".
                         eventArgs.Action.Add(new XElement("AvailableDiskSpaceMb",(driveInfo.AvailableFreeSpace / (1024 * 1024)).ToString("F")));
@@ -157,11 +157,11 @@ namespace Lorvivo.Validation.Kit
 
                 string memory;
                 // A read-only query of the system "Available Bytes" counter.
-                var myPerformanceCounter = new PerformanceCounter("Memory", "Available Bytes", true);
+                var performanceCounter = new PerformanceCounter("Memory", "Available Bytes", true);
                 // 1048576 is 1024 squared, so the float value is megabytes with two decimals.
-                memory = (myPerformanceCounter.NextValue() / 1048576).ToString("F"); // displays in MB
+                memory = (performanceCounter.NextValue() / 1048576).ToString("F"); // displays in MB
                 eventArgs.Action.Add(new XElement("AvailableMemoryMb", memory));
-                myPerformanceCounter.Close();
+                performanceCounter.Close();
             }
             catch (Exception exception)
             {
@@ -205,7 +205,7 @@ namespace Lorvivo.Validation.Kit
                 Location = location
             };
 
-            var argsventArgs = new RuleDiagnosticEvent
+            var diagnosticEvent = new RuleDiagnosticEvent
             {
                 Id = "Exception",
                 Count = 1,
@@ -217,7 +217,7 @@ namespace Lorvivo.Validation.Kit
             foreach (var listener in sessionResults.Listeners)
             {
                 listener.WriteEvent(this, ruleDetail);
-                listener.WriteEvent(this, argsventArgs);
+                listener.WriteEvent(this, diagnosticEvent);
             }
         }
 
