@@ -113,7 +113,7 @@ namespace Lorvivo.Validation.Common
 
             if (_sessionResults.Detailed is IEnhancedListener)
             {
-                ((IEnhancedListener)_sessionResults.Detailed).WriteElementString("KeyFields", (keyFieldsFromLookup.Fields ?? packageToExecute.SchemaKeyFields));
+                _sessionResults.Detailed.WriteElementString("KeyFields", (keyFieldsFromLookup.Fields ?? packageToExecute.SchemaKeyFields));
             }
 
             if (_sessionResults.SummaryResult is IEnhancedListener)
@@ -168,7 +168,7 @@ namespace Lorvivo.Validation.Common
             _sessionResults.DiagnosticResult.WriteEvent(this, new RuleDiagnosticEvent { Id = "Processing input file", Action = element });
             if (_sessionResults.Detailed is IEnhancedListener)
             {
-                ((IEnhancedListener)_sessionResults.Detailed).WriteElementString("Filename", fileName);
+                _sessionResults.Detailed.WriteElementString("Filename", fileName);
             }
 
             
@@ -257,7 +257,7 @@ namespace Lorvivo.Validation.Common
                 return;
 
             var location = new ErrorLocation(null);
-            location.CreateLocation((int?) e.LineNumber, (int?) e.LinePosition, null);
+            location.CreateLocation(e.LineNumber, e.LinePosition, null);
 
             var ruleDetailEvent = new RuleDetailEvent
             {
@@ -322,8 +322,8 @@ namespace Lorvivo.Validation.Common
 
             if (_sessionResults.Detailed is IEnhancedListener)
             {
-                ((IEnhancedListener) _sessionResults.Detailed).WriteElementString("CollectionId", collectionId);
-                ((IEnhancedListener) _sessionResults.Detailed).WriteElementString("RecId", recId);
+                _sessionResults.Detailed.WriteElementString("CollectionId", collectionId);
+                _sessionResults.Detailed.WriteElementString("RecId", recId);
             }
 
             if (_sessionResults.Progress != null)

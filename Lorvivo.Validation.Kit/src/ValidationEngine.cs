@@ -91,8 +91,7 @@ namespace Lorvivo.Validation.Kit
                             {
                                 SetProviderName = _progressListener.SetProviderName
                             };
-                            Stream stream;
-                            using (stream = new FileStream(fileName, FileMode.Open, FileAccess.Read))
+                            using (var stream = new FileStream(fileName, FileMode.Open, FileAccess.Read))
                             {
                                 engine.Execute(stream, token);
                             }
@@ -155,11 +154,10 @@ namespace Lorvivo.Validation.Kit
                     }
                 }
 
-                string memory;
                 // A read-only query of the system "Available Bytes" counter.
                 var performanceCounter = new PerformanceCounter("Memory", "Available Bytes", true);
                 // 1048576 is 1024 squared, so the float value is megabytes with two decimals.
-                memory = (performanceCounter.NextValue() / 1048576).ToString("F"); // displays in MB
+                var memory = (performanceCounter.NextValue() / 1048576).ToString("F"); // displays in MB
                 eventArgs.Action.Add(new XElement("AvailableMemoryMb", memory));
                 performanceCounter.Close();
             }
