@@ -665,7 +665,7 @@ namespace Lorvivo.Validation.Kit
             // Filters act on the current row. Without one, only the filter controls are refreshed.
             if (SummaryResultGrid.CurrentItem is SummaryIssueDto item)
             {
-                SummaryIssueCollection.AddFilterWithEntity(item.Id, "Include");
+                SummaryIssueCollection.AddFilterWithEntity(item.Id, SummaryCollection.IncludeFilterType);
             }
 
             SetFilterControlVisibility();
@@ -675,7 +675,7 @@ namespace Lorvivo.Validation.Kit
         {
             if (SummaryResultGrid.CurrentItem is SummaryIssueDto item)
             {
-                SummaryIssueCollection.AddFilterWithEntityField(item.Id, "Include");
+                SummaryIssueCollection.AddFilterWithEntityField(item.Id, SummaryCollection.IncludeFilterType);
             }
 
             SetFilterControlVisibility();
@@ -685,7 +685,7 @@ namespace Lorvivo.Validation.Kit
         {
             if (SummaryResultGrid.CurrentItem is SummaryIssueDto item)
             {
-                SummaryIssueCollection.AddFilterWithId(item.Id, "Include");
+                SummaryIssueCollection.AddFilterWithId(item.Id, SummaryCollection.IncludeFilterType);
             }
 
             SetFilterControlVisibility();
@@ -695,7 +695,7 @@ namespace Lorvivo.Validation.Kit
         {
             if (SummaryResultGrid.CurrentItem is SummaryIssueDto item)
             {
-                SummaryIssueCollection.AddFilterWithEntity(item.Id, "Exclude");
+                SummaryIssueCollection.AddFilterWithEntity(item.Id, SummaryCollection.ExcludeFilterType);
             }
 
             SetFilterControlVisibility();
@@ -705,7 +705,7 @@ namespace Lorvivo.Validation.Kit
         {
             if (SummaryResultGrid.CurrentItem is SummaryIssueDto item)
             {
-                SummaryIssueCollection.AddFilterWithEntityField(item.Id, "Exclude");
+                SummaryIssueCollection.AddFilterWithEntityField(item.Id, SummaryCollection.ExcludeFilterType);
             }
 
             SetFilterControlVisibility();
@@ -715,7 +715,7 @@ namespace Lorvivo.Validation.Kit
         {
             if (SummaryResultGrid.CurrentItem is SummaryIssueDto item)
             {
-                SummaryIssueCollection.AddFilterWithId(item.Id, "Exclude");
+                SummaryIssueCollection.AddFilterWithId(item.Id, SummaryCollection.ExcludeFilterType);
             }
 
             SetFilterControlVisibility();

@@ -132,7 +132,7 @@ namespace Lorvivo.Validation.Kit
 
         public void AddFilterWithEntityField(string id, string filterMode)
         {
-            var includedOrExcludedFilter = (filterMode == IncludeFilterType ? "+" : "-") + GetEntityFieldFromId(id);
+            var includedOrExcludedFilter = (filterMode == IncludeFilterType ? IncludeFilterSymbol : ExcludeFilterSymbol) + GetEntityFieldFromId(id);
             AddFilter(includedOrExcludedFilter);
         }
 
@@ -147,7 +147,7 @@ namespace Lorvivo.Validation.Kit
 
         public void AddFilterWithEntity(string id, string filterMode)
         {
-            var includedOrExcludedFilter = (filterMode == IncludeFilterType ? "+" : "-") + GetEntityFromId(id);
+            var includedOrExcludedFilter = (filterMode == IncludeFilterType ? IncludeFilterSymbol : ExcludeFilterSymbol) + GetEntityFromId(id);
             AddFilter(includedOrExcludedFilter);
         }
 
@@ -166,7 +166,7 @@ namespace Lorvivo.Validation.Kit
         /// </summary>
         public void AddFilterWithId(string id, string filterMode)
         {
-            var includedOrExcludedFilter = (filterMode == IncludeFilterType ? "+" : "-") + id;
+            var includedOrExcludedFilter = (filterMode == IncludeFilterType ? IncludeFilterSymbol : ExcludeFilterSymbol) + id;
             AddFilter(includedOrExcludedFilter);
         }
     }
