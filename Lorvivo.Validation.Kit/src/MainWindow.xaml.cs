@@ -555,7 +555,7 @@ namespace Lorvivo.Validation.Kit
         }
 
         /// <summary>
-        /// Toggles visibility of between the summary result and the detail result grids
+        /// Toggles between the summary result and the detail result grids
         /// </summary>
         private void ToggleResultGrids()
         {
