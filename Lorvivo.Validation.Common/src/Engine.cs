@@ -113,7 +113,7 @@ namespace Lorvivo.Validation.Common
 
             if (_sessionResults.Detailed is IEnhancedListener)
             {
-                _sessionResults.Detailed.WriteElementString("KeyFields", (keyFieldsFromLookup.Fields ?? packageToExecute.SchemaKeyFields));
+                ((IEnhancedListener)_sessionResults.Detailed).WriteElementString("KeyFields", (keyFieldsFromLookup.Fields ?? packageToExecute.SchemaKeyFields));
             }
 
             if (_sessionResults.SummaryResult is IEnhancedListener)
@@ -168,7 +168,7 @@ namespace Lorvivo.Validation.Common
             _sessionResults.DiagnosticResult.WriteEvent(this, new RuleDiagnosticEvent { Id = "Processing input file", Action = element });
             if (_sessionResults.Detailed is IEnhancedListener)
             {
-                _sessionResults.Detailed.WriteElementString("Filename", fileName);
+                ((IEnhancedListener)_sessionResults.Detailed).WriteElementString("Filename", fileName);
             }
 
             
@@ -322,8 +322,8 @@ namespace Lorvivo.Validation.Common
 
             if (_sessionResults.Detailed is IEnhancedListener)
             {
-                _sessionResults.Detailed.WriteElementString("CollectionId", collectionId);
-                _sessionResults.Detailed.WriteElementString("RecId", recId);
+                ((IEnhancedListener) _sessionResults.Detailed).WriteElementString("CollectionId", collectionId);
+                ((IEnhancedListener) _sessionResults.Detailed).WriteElementString("RecId", recId);
             }
 
             if (_sessionResults.Progress != null)
